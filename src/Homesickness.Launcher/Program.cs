@@ -45,7 +45,7 @@ namespace Homesickness.Launcher {
             } catch (EntryPointNotFoundException) {
             }
 
-            if (Environment.OSVersion.Version.Major < 10) {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major < 10) {
                 MessageBox.Show("Лаунчеру нужна Windows 10 или новее.", "Homesickness", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }

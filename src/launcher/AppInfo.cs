@@ -28,7 +28,7 @@ namespace Homesickness.Launcher {
         }
 
         public static string ExePath {
-            get { return Process.GetCurrentProcess().MainModule.FileName; }
+            get { return Assembly.GetExecutingAssembly().Location; }
         }
 
         public static string ExeDir {

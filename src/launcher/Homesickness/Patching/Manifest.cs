@@ -141,13 +141,13 @@ namespace Homesickness.Launcher.Patching
 
         public static string Resolve(string gameDir, string relative)
         {
-            string baseDir = Path.GetFullPath(gameDir).TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(Path.Combine(baseDir, relative.Replace('/', '\\')));
+            string baseDir = Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(baseDir, relative.Replace('/', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Путь вне папки игры: " + relative);
             // launcher\ — служебная папка лаунчера: патч туда не пишет.
             string rel = full.Substring(baseDir.Length);
-            if (rel.StartsWith("launcher\\", StringComparison.OrdinalIgnoreCase)
+            if (rel.StartsWith("launcher" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(rel, "launcher", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Путь в служебной папке лаунчера: " + relative);
             return full;
@@ -167,7 +167,7 @@ namespace Homesickness.Launcher.Patching
             try { sig = Convert.FromBase64String((signatureBase64 ?? "").Trim()); }
             catch (FormatException) { return false; }
 
-            using (var rsa = new RSACng())
+            using (var rsa = RSA.Create())
             {
                 rsa.ImportParameters(new RSAParameters
                 {
