@@ -623,7 +623,7 @@ namespace Homesickness.Launcher
             {
                 url = fixedUrl;
             }
-            if (url != null && (url.StartsWith("https://game-portal.example/") || url == "https://game-portal.example" || AppInfo.Links.ContainsValue(url)))
+            if (url != null && (url.StartsWith(AppInfo.Site + "/") || url == AppInfo.Site || AppInfo.Links.ContainsValue(url)))
             {
                 MainForm.OpenExternal(url);
             }
