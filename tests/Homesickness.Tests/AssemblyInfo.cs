@@ -1,0 +1,4 @@
+using Xunit;
+
+// Тесты меняют общее состояние (AppInfo, Log, консоль процессов): по одному.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
