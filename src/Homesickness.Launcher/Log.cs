@@ -108,7 +108,7 @@ namespace Homesickness.Launcher {
             }
             lock (Gate) {
                 try {
-                    File.AppendAllText(_file, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1,-5} {2}\r\n", DateTime.Now, level, message), Encoding.UTF8);
+                    File.AppendAllText(_file, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1,-5} {2}\r\n", DateTime.Now, level, message), new UTF8Encoding(false));
                 } catch {
                 }
             }
