@@ -18,7 +18,7 @@ namespace Homesickness.Tests.Support {
 
         public static string BuiltExe => typeof(Manifest).Assembly.Location;
 
-        public LauncherProcess(string dir, string args = "", string home = null) {
+        public LauncherProcess(string dir, string args = "", string home = null, IDictionary<string, string> env = null) {
             Dir = dir;
             Home = home ?? Temp.Dir();
             Directory.CreateDirectory(dir);
@@ -33,6 +33,9 @@ namespace Homesickness.Tests.Support {
                 RedirectStandardOutput = true,
             };
             psi.EnvironmentVariables["HOME"] = Home;
+            foreach (var v in env ?? new Dictionary<string, string>()) {
+                psi.EnvironmentVariables[v.Key] = v.Value;
+            }
             _process = Process.Start(psi);
             _process.OutputDataReceived += (s, e) => {
                 if (e.Data != null && e.Data.StartsWith("{")) {

@@ -106,10 +106,10 @@ namespace Homesickness.Tests.Support {
         }
 
         // Выкладывает версию: файлы игры, список на удаление и, если задан, новый exe лаунчера.
-        public byte[] Publish(long serial, string version, IDictionary<string, byte[]> files, string[] delete = null, byte[] launcher = null) {
+        public byte[] Publish(long serial, string version, IDictionary<string, byte[]> files, string[] delete = null, byte[] launcher = null, string args = "") {
             var manifest = new Dictionary<string, object> {
                 { "format", 1 }, { "serial", serial }, { "version", version }, { "created", "2026-12-11" },
-                { "game", new Dictionary<string, object> { { "exe", "Neuz.exe" }, { "args", "" } } },
+                { "game", new Dictionary<string, object> { { "exe", "Neuz.exe" }, { "args", args } } },
                 { "files", files.Select(f => Blob(f.Key, f.Value)).ToList() },
                 { "delete", delete ?? new string[0] },
                 { "notes", new[] { "Исправления" } }
