@@ -79,11 +79,7 @@ namespace Homesickness.Launcher.Ui {
                 return;
             }
             try {
-                if (InvokeRequired) {
-                    BeginInvoke(action);
-                } else {
-                    action();
-                }
+                BeginInvoke(action); // всегда в очередь: сообщения странице уходят в том порядке, в каком их отправили
             } catch (InvalidOperationException) {
                 // окно закрылось между проверкой и вызовом
             }
