@@ -13,16 +13,6 @@ namespace Homesickness.Tests {
     public class GameTests {
         private const string NoServer = "http://127.0.0.1:9/";
 
-        // Папка игры, у которой обновления и сайт — на url (127.0.0.1).
-        internal static string GameDir(string url) {
-            var dir = Temp.Dir();
-            Directory.CreateDirectory(Path.Combine(dir, "launcher"));
-            File.WriteAllText(Path.Combine(dir, "launcher", "config.json"), Json.Stringify(new Dictionary<string, object> {
-                { "patchUrls", new[] { url } }, { "apiUrl", url + "news.json" }, { "statusUrl", url + "status.json" }
-            }));
-            return dir;
-        }
-
         internal static void Chmod(string file) {
             Process.Start("chmod", "+x \"" + file + "\"").WaitForExit();
         }
@@ -37,7 +27,7 @@ namespace Homesickness.Tests {
         [Fact]
         public void PlayStartsTheGameAndSeesItsQuickExit() {
             using (var site = new PatchSite()) {
-                var dir = GameDir(site.Url);
+                var dir = Temp.GameDir(site.Url);
                 var neuz = Path.Combine(dir, "Neuz.exe");
                 File.Copy("/bin/sleep", neuz);
                 Chmod(neuz);
@@ -56,7 +46,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void SaveSettingsStoresAndPostsThem() {
-            var dir = GameDir(NoServer);
+            var dir = Temp.GameDir(NoServer);
             using (var launcher = Start(dir)) {
                 launcher.Send("saveSettings", new Dictionary<string, object> {
                     { "afterLaunch", "close" }, { "restoreAfterExit", false }, { "multiClient", false }, { "speedLimitMb", 5 }, { "music", true }
@@ -72,7 +62,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void SaveGameRewritesNeuzIniAndRejectsBadResolution() {
-            var dir = GameDir(NoServer);
+            var dir = Temp.GameDir(NoServer);
             var ini = Path.Combine(dir, "neuz.ini");
             File.WriteAllText(ini, "LANG 7\r\nresolution 800 600\r\n");
             using (var launcher = Start(dir)) {
@@ -97,7 +87,7 @@ namespace Homesickness.Tests {
             using (var site = new PatchSite()) {
                 File.WriteAllText(Path.Combine(site.Root, "news.json"), "{\"news\":[{\"title\":\"Патч\",\"date\":\"2026-12-11\",\"url\":\"https://game.example/news/1\"}]}");
                 File.WriteAllText(Path.Combine(site.Root, "status.json"), "{\"online\":true,\"players\":42}");
-                dir = GameDir(site.Url);
+                dir = Temp.GameDir(site.Url);
                 using (var launcher = Start(dir)) {
                     var data = launcher.WaitFor("site");
                     Assert.Equal("Патч", Json.Str((Dictionary<string, object>)Json.Arr(data, "news").Single(), "title"));
@@ -112,7 +102,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void GetLogPostsEntriesAndCopyLogCopiesThem() {
-            var dir = GameDir(NoServer);
+            var dir = Temp.GameDir(NoServer);
             using (var launcher = Start(dir)) {
                 launcher.Send("getLog");
                 var log = launcher.WaitFor("log");
@@ -132,7 +122,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void OpenUrlOpensOnlyAllowedLinks() {
-            var dir = GameDir(NoServer);
+            var dir = Temp.GameDir(NoServer);
             var opened = Path.Combine(dir, "opened");
             var foreign = AppInfo.Site + ".evil.example/x";
             var allowed = new[] { AppInfo.Links["discord"], AppInfo.Site + "/news/1" };

@@ -44,7 +44,7 @@ namespace Homesickness.Tests {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> {
                     { "Neuz.exe", Encoding.UTF8.GetBytes("client") }, { "Data/a.res", Encoding.UTF8.GetBytes("data") }
                 });
-                var dir = GameTests.GameDir(site.Url);
+                var dir = Temp.GameDir(site.Url);
                 var own = Path.Combine(dir, "Data", "screenshot.png");
                 Directory.CreateDirectory(Path.GetDirectoryName(own));
                 File.WriteAllText(own, "mine");

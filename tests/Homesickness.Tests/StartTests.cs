@@ -7,10 +7,7 @@ namespace Homesickness.Tests {
     public class StartTests {
         [Fact]
         public void ReadyAnswersInitInGameAndInstallMode() {
-            var game = Temp.Dir();
-            Directory.CreateDirectory(Path.Combine(game, "launcher"));
-            File.WriteAllText(Path.Combine(game, "launcher", "config.json"), "{\"apiUrl\":\"http://127.0.0.1:9/\",\"statusUrl\":\"http://127.0.0.1:9/\"}");
-            using (var launcher = new LauncherProcess(game, "--patch-url http://127.0.0.1:9/")) {
+            using (var launcher = new LauncherProcess(Temp.GameDir("http://127.0.0.1:9/"))) {
                 launcher.Send("ready");
                 var init = launcher.WaitFor("init");
                 Assert.Equal("game", Json.Str(init, "mode"));

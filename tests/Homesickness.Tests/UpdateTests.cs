@@ -16,16 +16,6 @@ namespace Homesickness.Tests {
             return data;
         }
 
-        // Папка игры с launcher/config.json: обновления и API сайта — на тестовом сервере.
-        private static string GameDir(PatchSite site) {
-            var dir = Temp.Dir();
-            Directory.CreateDirectory(Path.Combine(dir, "launcher"));
-            File.WriteAllText(Path.Combine(dir, "launcher", "config.json"), Json.Stringify(new Dictionary<string, object> {
-                { "patchUrls", new[] { site.Url } }, { "apiUrl", site.Url + "news.json" }, { "statusUrl", site.Url + "status.json" }
-            }));
-            return dir;
-        }
-
         private static void AssertFile(string dir, string path, byte[] expected) {
             Assert.True(expected.SequenceEqual(File.ReadAllBytes(Path.Combine(dir, path))), path);
         }
@@ -38,7 +28,7 @@ namespace Homesickness.Tests {
                 site.Publish(3, "1.3", new Dictionary<string, byte[]> {
                     { "Data/text.inc", text }, { "Neuz.exe", noise }, { "Copy/text2.inc", text }
                 }, new[] { "Old/stale.dat" });
-                var game = GameDir(site);
+                var game = Temp.GameDir(site.Url);
                 Directory.CreateDirectory(Path.Combine(game, "Old"));
                 File.WriteAllText(Path.Combine(game, "Old", "stale.dat"), "old");
                 using (var launcher = new LauncherProcess(game, "--no-self-update")) {
@@ -62,7 +52,7 @@ namespace Homesickness.Tests {
             var data = Noise(200000, 2);
             using (var site = new PatchSite()) {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/a.res", data } });
-                var game = GameDir(site);
+                var game = Temp.GameDir(site.Url);
                 var file = Path.Combine(game, "Data", "a.res");
                 var time = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
@@ -86,7 +76,7 @@ namespace Homesickness.Tests {
             var data = Noise(2500000, 4);
             using (var site = new PatchSite()) {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/big.res", data } });
-                var game = GameDir(site);
+                var game = Temp.GameDir(site.Url);
                 File.WriteAllText(Path.Combine(game, "launcher", "settings.json"), "{\"speedLimitMb\":1}");
                 using (var launcher = new LauncherProcess(game, "--no-self-update")) {
                     launcher.Send("ready");
@@ -110,7 +100,7 @@ namespace Homesickness.Tests {
             var exe = File.ReadAllBytes(LauncherProcess.BuiltExe).Concat(Noise(1000, 5)).ToArray();
             using (var site = new PatchSite()) {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/a.res", Noise(1000, 6) } }, null, exe);
-                var game = GameDir(site);
+                var game = Temp.GameDir(site.Url);
                 using (var launcher = new LauncherProcess(game)) {
                     launcher.Send("ready");
                     launcher.WaitForPhase("selfupdate");
@@ -137,7 +127,7 @@ namespace Homesickness.Tests {
             using (var b = new PatchSite()) {
                 a.Publish(1, "1.0", new Dictionary<string, byte[]>());
                 b.Publish(1, "1.0", new Dictionary<string, byte[]>());
-                var game = GameDir(a);
+                var game = Temp.GameDir(a.Url);
                 using (var launcher = new LauncherProcess(game, "--no-self-update")) {
                     launcher.Send("ready");
                     launcher.WaitForPhase("ready");

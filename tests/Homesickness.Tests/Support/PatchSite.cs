@@ -134,5 +134,15 @@ namespace Homesickness.Tests.Support {
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        // Папка игры, у которой обновления и сайт — на url (127.0.0.1).
+        public static string GameDir(string url) {
+            var dir = Dir();
+            Directory.CreateDirectory(Path.Combine(dir, "launcher"));
+            File.WriteAllText(Path.Combine(dir, "launcher", "config.json"), Json.Stringify(new Dictionary<string, object> {
+                { "patchUrls", new[] { url } }, { "apiUrl", url + "news.json" }, { "statusUrl", url + "status.json" }
+            }));
+            return dir;
+        }
     }
 }
