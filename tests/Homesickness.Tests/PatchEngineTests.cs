@@ -15,13 +15,7 @@ using Xunit;
 namespace Homesickness.Tests {
     public class PatchEngineTests {
         private static readonly CancellationToken None = CancellationToken.None;
-        private static readonly byte[] Data = Bytes(200000);
-
-        private static byte[] Bytes(int size) {
-            var data = new byte[size];
-            new Random(1).NextBytes(data); // не сжимается: блоб лежит как есть
-            return data;
-        }
+        private static readonly byte[] Data = Temp.Noise(200000, 1);
 
         private static Dictionary<string, byte[]> Files() {
             return new Dictionary<string, byte[]> { { "data/big.dat", Data } };

@@ -10,12 +10,6 @@ using Xunit;
 
 namespace Homesickness.Tests {
     public class UpdateTests {
-        private static byte[] Noise(int size, int seed) {
-            var data = new byte[size];
-            new Random(seed).NextBytes(data);
-            return data;
-        }
-
         private static void AssertFile(string dir, string path, byte[] expected) {
             Assert.True(expected.SequenceEqual(File.ReadAllBytes(Path.Combine(dir, path))), path);
         }
@@ -23,7 +17,7 @@ namespace Homesickness.Tests {
         [Fact]
         public void UpdateDownloadsAppliesDeletesAndFetchesSharedBlobOnce() {
             var text = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("Homesickness text resource line\n", 8000)));
-            var noise = Noise(300000, 1);
+            var noise = Temp.Noise(300000, 1);
             using (var site = new PatchSite()) {
                 site.Publish(3, "1.3", new Dictionary<string, byte[]> {
                     { "Data/text.inc", text }, { "Neuz.exe", noise }, { "Copy/text2.inc", text }
@@ -49,7 +43,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void FullCheckRefetchesFileDamagedWithSameSizeAndTime() {
-            var data = Noise(200000, 2);
+            var data = Temp.Noise(200000, 2);
             using (var site = new PatchSite()) {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/a.res", data } });
                 var game = Temp.GameDir(site.Url);
@@ -62,7 +56,7 @@ namespace Homesickness.Tests {
                     launcher.Send("ready");
                     launcher.WaitForPhase("ready");
                     // Повреждение, которое быстрая проверка не видит: размер и время те же.
-                    File.WriteAllBytes(file, Noise(data.Length, 3));
+                    File.WriteAllBytes(file, Temp.Noise(data.Length, 3));
                     File.SetLastWriteTimeUtc(file, time);
                     launcher.Send("update", new Dictionary<string, object> { { "full", true } });
                     launcher.WaitFor("toast", d => Json.Str(d, "text") == "Восстановлено файлов: 1");
@@ -73,7 +67,7 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void PauseKeepsProgressAndResumeContinuesWithRange() {
-            var data = Noise(2500000, 4);
+            var data = Temp.Noise(2500000, 4);
             using (var site = new PatchSite()) {
                 site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/big.res", data } });
                 var game = Temp.GameDir(site.Url);
@@ -97,9 +91,9 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void SelfUpdateReplacesExeAndRestartsUpdated() {
-            var exe = File.ReadAllBytes(LauncherProcess.BuiltExe).Concat(Noise(1000, 5)).ToArray();
+            var exe = File.ReadAllBytes(LauncherProcess.BuiltExe).Concat(Temp.Noise(1000, 5)).ToArray();
             using (var site = new PatchSite()) {
-                site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/a.res", Noise(1000, 6) } }, null, exe);
+                site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/a.res", Temp.Noise(1000, 6) } }, null, exe);
                 var game = Temp.GameDir(site.Url);
                 using (var launcher = new LauncherProcess(game)) {
                     launcher.Send("ready");

@@ -135,6 +135,13 @@ namespace Homesickness.Tests.Support {
             return dir;
         }
 
+        // Случайные байты: не сжимаются, блоб лежит как есть.
+        public static byte[] Noise(int size, int seed) {
+            var data = new byte[size];
+            new Random(seed).NextBytes(data);
+            return data;
+        }
+
         // Папка игры, у которой обновления и сайт — на url (127.0.0.1).
         public static string GameDir(string url) {
             var dir = Dir();
