@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -108,7 +109,7 @@ namespace Homesickness.Launcher {
             }
             lock (Gate) {
                 try {
-                    File.AppendAllText(_file, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1,-5} {2}\r\n", DateTime.Now, level, message), new UTF8Encoding(false));
+                    File.AppendAllText(_file, string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss} {1,-5} {2}\r\n", DateTime.Now, level, message), new UTF8Encoding(false));
                 } catch {
                 }
             }

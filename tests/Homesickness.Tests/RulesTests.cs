@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Homesickness.Launcher;
 using Homesickness.Launcher.Game;
 using Homesickness.Launcher.Patching;
@@ -49,10 +51,14 @@ namespace Homesickness.Tests {
 
         [Fact]
         public void LogTailJoinsLinesToTheirEntryAndKeepsTheLast() {
+            // Региональные настройки не меняют формат записи: в fi-FI время пишется через точку.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
             Log.Init(Temp.Dir());
             Log.Info("первая");
             Log.Warn("строка 1\r\nстрока 2");
             Log.Error("сбой");
+            Thread.CurrentThread.CurrentCulture = culture;
             var all = Log.Tail();
             Assert.Equal(4, all.Count);
             Assert.StartsWith("--- Homesickness Launcher", (string)all[0]["m"]);
