@@ -698,6 +698,7 @@ namespace Homesickness.Launcher
 
         private async Task LoadInstallInfoAsync()
         {
+            PostFolderInfo(@"C:\Games\Homesickness");
             try
             {
                 var probe = new PatchEngine(Path.Combine(AppInfo.LocalDataDir, "probe"));
@@ -709,7 +710,6 @@ namespace Homesickness.Launcher
                 Log.Warn("Размер клиента не получен: " + ex.Message);
                 _form.Post("installInfo", new Dictionary<string, object> { ["size"] = null, ["error"] = ex.Message });
             }
-            PostFolderInfo(@"C:\Games\Homesickness");
         }
 
         private void PickFolder(string current)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Homesickness.Launcher;
 using Homesickness.Tests.Support;
 using Xunit;
@@ -15,9 +16,14 @@ namespace Homesickness.Tests {
                 var dir = Path.Combine(Temp.Dir(), "Homesickness");
                 // Установленный лаунчер ходит на сайт по https: через мёртвый прокси на 127.0.0.1, а не в сеть.
                 var env = new Dictionary<string, string> { { "https_proxy", "http://127.0.0.1:9/" } };
+                // Папка по умолчанию не ждёт сервера обновлений: иначе его ответ затёр бы папку, выбранную за это время.
+                var answer = new ManualResetEventSlim();
+                site.Intercept = ctx => !answer.Wait(20000);
                 using (var launcher = new LauncherProcess(Temp.Dir(), "--patch-url " + site.Url, env: env)) {
                     launcher.Send("ready");
                     Assert.Equal("install", Json.Str(launcher.WaitFor("init"), "mode"));
+                    launcher.WaitFor("folder", null, 10);
+                    answer.Set();
                     launcher.Send("install", new Dictionary<string, object> { { "dir", dir }, { "desktop", false }, { "startMenu", false } });
 
                     // Установщик закрывается и может успеть прочесть «ready», адресованный новой копии: повторяем.
