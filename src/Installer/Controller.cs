@@ -771,11 +771,12 @@ namespace Homesickness.Launcher
             var dir = Json.Str(data, "dir");
             try
             {
-                dir = Path.GetFullPath((dir ?? "").Trim().Trim('"'));
+                dir = (dir ?? "").Trim().Trim('"');
                 if (!Path.IsPathRooted(dir) || dir.StartsWith(@"\\?\") || dir.StartsWith(@"\\.\"))
                 {
                     throw new ArgumentException();
                 }
+                dir = Path.GetFullPath(dir);
                 // Диск или чужая папка — ставим в её «подпапку с именем игры»
                 if (Path.GetPathRoot(dir).TrimEnd('\\') == dir.TrimEnd('\\') || IsForeignFolder(dir))
                 {

@@ -24,6 +24,9 @@ namespace Homesickness.Tests {
                     Assert.Equal("install", Json.Str(launcher.WaitFor("init"), "mode"));
                     launcher.WaitFor("folder", null, 10);
                     answer.Set();
+                    // Относительный путь отсчитывался бы от временной папки установщика: отказ.
+                    launcher.Send("install", new Dictionary<string, object> { { "dir", "Games/Homesickness" } });
+                    Assert.Equal("error", Json.Str(launcher.WaitFor("toast", null, 10), "kind"));
                     launcher.Send("install", new Dictionary<string, object> { { "dir", dir }, { "desktop", false }, { "startMenu", false } });
 
                     // Установщик закрывается и может успеть прочесть «ready», адресованный новой копии: повторяем.
