@@ -267,7 +267,7 @@ namespace Homesickness.Launcher
                     }
 
                     _engine.Throttle.BytesPerSecond = _settings.SpeedLimitMb * 1024L * 1024L;
-                    _speedBytes = 0;
+                    _speedBytes = -1; // отсчёт — с первого отчёта: в done уже есть докачиваемые куски
                     _speedAt = DateTime.UtcNow;
                     _speed = 0;
 
@@ -381,6 +381,11 @@ namespace Homesickness.Launcher
             double eta = -1;
             if (p.Phase == "download")
             {
+                if (_speedBytes < 0)
+                {
+                    _speedBytes = p.Done;
+                    _speedAt = now;
+                }
                 var dt = (now - _speedAt).TotalSeconds;
                 if (dt >= 0.5)
                 {

@@ -90,6 +90,24 @@ namespace Homesickness.Tests {
         }
 
         [Fact]
+        public void SpeedAfterResumeCountsOnlyTheNewBytes() {
+            var data = Temp.Noise(7000000, 7);
+            using (var site = new PatchSite()) {
+                site.Publish(1, "1.0", new Dictionary<string, byte[]> { { "Data/big.res", data } });
+                var game = Temp.GameDir(site.Url);
+                // 4 МБ уже скачаны прошлым запуском, остальное идёт не быстрее 1 МБ/с.
+                Directory.CreateDirectory(Path.Combine(game, "launcher", "tmp"));
+                File.WriteAllBytes(Path.Combine(game, "launcher", "tmp", PatchSite.Sha(data) + ".part"), data.Take(4000000).ToArray());
+                File.WriteAllText(Path.Combine(game, "launcher", "settings.json"), "{\"speedLimitMb\":1}");
+                using (var launcher = new LauncherProcess(game, "--no-self-update")) {
+                    launcher.Send("ready");
+                    var status = launcher.WaitFor("status", d => Json.Str(d, "phase") == "download" && Json.Long(d, "speed") > 0);
+                    Assert.InRange(Json.Long(status, "speed"), 1, 4 << 20);
+                }
+            }
+        }
+
+        [Fact]
         public void SelfUpdateReplacesExeAndRestartsUpdated() {
             var exe = File.ReadAllBytes(LauncherProcess.BuiltExe).Concat(Temp.Noise(1000, 5)).ToArray();
             using (var site = new PatchSite()) {
