@@ -102,7 +102,7 @@ namespace Homesickness.Launcher {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            var timeout = opts.JustUpdated || args.Contains("--installed") || args.Contains("--uninstall") ? TimeSpan.FromSeconds(15) : TimeSpan.Zero;
+            var timeout = opts.JustUpdated || args.Contains("--installed") || args.Contains("--elevated") || args.Contains("--uninstall") ? TimeSpan.FromSeconds(15) : TimeSpan.Zero;
             _instance = new Mutex(false, MutexName);
             bool first;
             try {

@@ -685,7 +685,7 @@ namespace Homesickness.Launcher
         {
             try
             {
-                Process.Start(new ProcessStartInfo(AppInfo.ExePath)
+                Process.Start(new ProcessStartInfo(AppInfo.ExePath, "--elevated")
                 {
                     UseShellExecute = true,
                     Verb = "runas",
