@@ -268,7 +268,6 @@ namespace Homesickness.Launcher
 
                     _engine.Throttle.BytesPerSecond = _settings.SpeedLimitMb * 1024L * 1024L;
                     _speedBytes = -1; // отсчёт — с первого отчёта: в done уже есть докачиваемые куски
-                    _speedAt = DateTime.UtcNow;
                     _speed = 0;
 
                     freshInstall = !_game.IsInstalled && _engine.State.Version == null;
